@@ -15,7 +15,7 @@ namespace PRIVITEC.SNMP.Library
         {
             try
             {
-                string result = SnmpConnector.GetSN("192.168.0.118");
+                string result = SnmpConnector.GetSN(new PRIVITECAgentSettings().Get("DevTestIPAddress"));
                 Console.WriteLine(result);
                 Console.WriteLine(result.Length);
             }

@@ -23,6 +23,7 @@ namespace PRIVITEC.SNMP.Library
                     "<config>",
                     "<MacAddress></MacAddress>",
                     "<GatheringInterval>10</GatheringInterval>",
+                    "<DevTestIPAddress>192.168.0.118</DevTestIPAddress>",
                     "</config>"
                 };
                 File.WriteAllLines(AppDomain.CurrentDomain.BaseDirectory + "PRIVITECAgentConfig.xml", lines);
