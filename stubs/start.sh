@@ -6,6 +6,7 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 state=${PRIVITEC_STATE:-/tmp/privitec-state}
+"$here/stop.sh"
 rm -rf "$state" && mkdir -p "$state/config"
 
 ip netns add privitec

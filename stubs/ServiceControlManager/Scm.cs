@@ -68,7 +68,13 @@ namespace System.ServiceProcess
             {
                 throw new InvalidOperationException("Service " + ServiceName + " is not running.");
             }
-            Process.Start(new ProcessStartInfo("kill", "-TERM " + Pid()) { UseShellExecute = false }).WaitForExit();
+            int pid = Pid();
+            Process.Start(new ProcessStartInfo("kill", "-TERM " + pid) { UseShellExecute = false }).WaitForExit();
+            // mono-service drops its lock file before OnStop has ended: wait for the process itself
+            for (int i = 0; i < 300 && Alive(pid); i++)
+            {
+                Thread.Sleep(100);
+            }
         }
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
@@ -88,13 +94,13 @@ namespace System.ServiceProcess
         private int Pid()
         {
             int pid;
-            if (!File.Exists(LockFile) || !int.TryParse(File.ReadAllText(LockFile).Trim(), out pid)
-                || !File.Exists("/proc/" + pid + "/stat"))
-            {
-                return 0;
-            }
-            string stat = File.ReadAllText("/proc/" + pid + "/stat");
-            return stat.Substring(stat.LastIndexOf(')') + 2, 1) == "Z" ? 0 : pid;
+            return File.Exists(LockFile) && int.TryParse(File.ReadAllText(LockFile).Trim(), out pid) && Alive(pid) ? pid : 0;
+        }
+
+        private static bool Alive(int pid)
+        {
+            string stat = "/proc/" + pid + "/stat";
+            return File.Exists(stat) && File.ReadAllText(stat).Split(')').Last().Trim()[0] != 'Z';
         }
     }
 }

@@ -7,12 +7,14 @@ namespace PRIVITEC.SNMP.Library
     public class PRIVITECAgentSettings
     {
         XElement config;
+        // mono-service gives the service a base directory without the trailing separator
+        static readonly string configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PRIVITECAgentConfig.xml");
 
         public PRIVITECAgentSettings()
         {
-            if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "PRIVITECAgentConfig.xml"))
+            if (File.Exists(configPath))
             {
-                config = XElement.Load(AppDomain.CurrentDomain.BaseDirectory + "PRIVITECAgentConfig.xml");
+                config = XElement.Load(configPath);
             }
             else
             {
@@ -26,8 +28,8 @@ namespace PRIVITEC.SNMP.Library
                     "<DevTestIPAddress>192.168.0.118</DevTestIPAddress>",
                     "</config>"
                 };
-                File.WriteAllLines(AppDomain.CurrentDomain.BaseDirectory + "PRIVITECAgentConfig.xml", lines);
-                config = XElement.Load(AppDomain.CurrentDomain.BaseDirectory + "PRIVITECAgentConfig.xml");
+                File.WriteAllLines(configPath, lines);
+                config = XElement.Load(configPath);
             }
         }
 
@@ -39,7 +41,7 @@ namespace PRIVITEC.SNMP.Library
         public bool Set(string key, string value)
         {
             config.SetElementValue(key, value);
-            config.Save(AppDomain.CurrentDomain.BaseDirectory + "PRIVITECAgentConfig.xml");
+            config.Save(configPath);
             return true;
         }
     }
