@@ -122,7 +122,7 @@ namespace Lextm.SharpSnmpLib
             ulong arc = 0;
             for (int i = 1; i < content.Length; i++)
             {
-                arc = (arc << 7) | (ulong)(content[i] & 0x7F);
+                arc = (arc << 7) | (uint)(content[i] & 0x7F);
                 if ((content[i] & 0x80) == 0)
                 {
                     arcs.Add(arc);

@@ -45,7 +45,7 @@ namespace PRIVITEC.Tests
         }
 
         [Fact]
-        public void GetSendBuildsTheQueryAndReturnsTheBody()
+        public async Task GetSendBuildsTheQueryAndReturnsTheBody()
         {
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:18080/agent/");
@@ -59,7 +59,7 @@ namespace PRIVITEC.Tests
                 byte[] body = Encoding.UTF8.GetBytes("pong");
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
-                Assert.Equal("pong", send.Result);
+                Assert.Equal("pong", await send);
             }
             finally
             {
