@@ -30,11 +30,17 @@ namespace System.ServiceProcess
 
         private string LockFile => Path.Combine(Registry, ServiceName + ".lock");
 
+        /// <summary>The file that records an installed service: it holds the service's exe path.</summary>
+        internal static string Record(string name)
+        {
+            return Path.Combine(Registry, name);
+        }
+
         public ServiceControllerStatus Status
         {
             get
             {
-                if (!File.Exists(Path.Combine(Registry, ServiceName)))
+                if (!File.Exists(Record(ServiceName)))
                 {
                     throw new InvalidOperationException("Service " + ServiceName + " was not found.");
                 }
@@ -55,7 +61,7 @@ namespace System.ServiceProcess
             {
                 throw new InvalidOperationException("Service " + ServiceName + " is already running.");
             }
-            string exe = File.ReadAllText(Path.Combine(Registry, ServiceName)).Trim();
+            string exe = File.ReadAllText(Record(ServiceName)).Trim();
             File.Delete(LockFile);
             Process.Start(new ProcessStartInfo("mono-service",
                 "-l:\"" + LockFile + "\" -n:" + ServiceName + " -d:\"" + Path.GetDirectoryName(exe) + "\" \"" + exe + "\"")
@@ -121,7 +127,7 @@ namespace System.Configuration.Install
         public void Install(IDictionary savedState)
         {
             string name = ServiceName();
-            string record = Path.Combine(ServiceProcess.ServiceController.Registry, name);
+            string record = ServiceProcess.ServiceController.Record(name);
             if (File.Exists(record))
             {
                 throw new InvalidOperationException("Service " + name + " already exists.");
@@ -136,7 +142,7 @@ namespace System.Configuration.Install
 
         public void Uninstall(IDictionary savedState)
         {
-            string record = Path.Combine(ServiceProcess.ServiceController.Registry, ServiceName());
+            string record = ServiceProcess.ServiceController.Record(ServiceName());
             if (!File.Exists(record))
             {
                 throw new InvalidOperationException("Service is not installed.");

@@ -3,7 +3,6 @@
 // SNMPv1 Get / GetNext / subtree walk, BER-encoded over UDP.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;

@@ -131,11 +131,12 @@ namespace PRIVITEC.Tests
             Assert.Equal("ERROR_SERVICE_ALREADY_RUNNING", (string)Wrapper.Json("start_service")["err"]);
 
             // the service gathers at once: both printers' second posts reach the server
-            for (int i = 0; i < 100 && Directory.GetFiles(Posts).Except(before).Count(f => !f.EndsWith("10.77.0.30.json")) < 4; i++)
+            Func<int> printerPosts = () => Directory.GetFiles(Posts).Except(before).Count(f => !f.EndsWith("10.77.0.30.json"));
+            for (int i = 0; i < 100 && printerPosts() < 4; i++)
             {
                 Thread.Sleep(300);
             }
-            Assert.Equal(4, Directory.GetFiles(Posts).Except(before).Count(f => !f.EndsWith("10.77.0.30.json")));
+            Assert.Equal(4, printerPosts());
 
             string lockFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "privitec-scm", "PRIVITECService.lock");
             string pid = File.ReadAllText(lockFile).Trim();
