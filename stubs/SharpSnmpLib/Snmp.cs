@@ -78,8 +78,18 @@ namespace Lextm.SharpSnmpLib
 
     public class OctetString : SnmpData
     {
-        public OctetString(string text) : base(SnmpType.OctetString, Encoding.UTF8.GetBytes(text))
+        public OctetString(string text) : this(Encoding.UTF8.GetBytes(text))
         {
+        }
+
+        public OctetString(byte[] raw) : base(SnmpType.OctetString, raw)
+        {
+        }
+
+        /// <summary>The content alone, without tag and length.</summary>
+        public byte[] GetRaw()
+        {
+            return content;
         }
     }
 
@@ -272,7 +282,7 @@ namespace Lextm.SharpSnmpLib.Messaging
                 int inner = 0;
                 string id = ObjectIdentifier.Decode(Ber.Read(binding, ref inner, out tag));
                 byte[] value = Ber.Read(binding, ref inner, out tag);
-                response.Variables.Add(new Variable(new ObjectIdentifier(id), new SnmpData((SnmpType)tag, value)));
+                response.Variables.Add(new Variable(new ObjectIdentifier(id), tag == (byte)SnmpType.OctetString ? new OctetString(value) : new SnmpData((SnmpType)tag, value)));
             }
             return response;
         }

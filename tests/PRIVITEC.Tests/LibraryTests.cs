@@ -1,6 +1,7 @@
 using PRIVITEC.SNMP.Library;
 using System;
 using System.Collections.Specialized;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -42,6 +43,15 @@ namespace PRIVITEC.Tests
             NameValueCollection other = NetworkInterfaceWorker.ValidateMacAddress("02:C0:FF:EE:00:01");
             Assert.Equal("false", other["result"]);
             Assert.Equal("ERROR_NO_MAC_REGISTERED", other["msg"]);
+        }
+
+        [Fact]
+        public void GetSNKeepsToTheCallersTimeout()
+        {
+            // 10.77.0.30 does not answer: each of the three serial OIDs waits one second, not thirty
+            var watch = Stopwatch.StartNew();
+            Assert.Equal("", SnmpConnector.GetSN("10.77.0.30", 1000));
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
         }
 
         [Fact]

@@ -81,6 +81,9 @@ namespace PRIVITEC.Tests
             Assert.Equal("1.3.6.1.2.1.1.1.0 (STRING) Lumen LX-200;Firmware 2.14;Network Printer", lines[0]);
             Assert.Contains("1.3.6.1.2.1.2.2.1.6.2 (HEX-String) 02 C0 FF EE 00 20", lines);
             Assert.Contains("1.3.6.1.2.1.43.10.2.1.4.1.1 (Counter32) 48213", lines);
+            // an empty string and one of 127 bytes are text, not their BER headers in hex
+            Assert.Contains("1.3.6.1.2.1.43.5.1.1.16.1 (STRING) ", lines);
+            Assert.Contains(lines, l => l.StartsWith("1.3.6.1.2.1.43.18.1.1.8.1.2 (STRING) Paper jam in tray 2: ") && l.EndsWith(" to go on"));
             Assert.Equal(lines, File.ReadAllLines(Path.Combine(Wrapper.State, "uploads", Path.GetFileName(walkFile))));
         }
 

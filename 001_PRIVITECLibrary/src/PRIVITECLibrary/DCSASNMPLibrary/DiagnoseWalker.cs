@@ -97,7 +97,7 @@ namespace PRIVITEC.SNMP.Library
             // 만약 type이 octet string인 경우
             if (var.Data.TypeCode == SnmpType.OctetString)
             {
-                byte[] octetStringsInByte = var.Data.ToBytes();
+                byte[] octetStringsInByte = ((OctetString)var.Data).GetRaw();
 
                 bool isSpecialString = false;
 
@@ -115,7 +115,7 @@ namespace PRIVITEC.SNMP.Library
                 {
                     typeCode = "HEX-String";
 
-                    for (int i = 2; i < octetStringsInByte.Length; i++)
+                    for (int i = 0; i < octetStringsInByte.Length; i++)
                     {
                         dataValue += (octetStringsInByte[i].ToString("X2") + " ");
                     }
@@ -174,7 +174,7 @@ namespace PRIVITEC.SNMP.Library
                 // 만약 type이 octet string인 경우
                 if (var.Data.TypeCode == SnmpType.OctetString)
                 {
-                    byte[] octetStringsInByte = var.Data.ToBytes();
+                    byte[] octetStringsInByte = ((OctetString)var.Data).GetRaw();
 
                     bool isSpecialString = false;
 
@@ -192,7 +192,7 @@ namespace PRIVITEC.SNMP.Library
                     {
                         typeCode = "HEX-String";
 
-                        for (int i = 2; i < octetStringsInByte.Length; i++)
+                        for (int i = 0; i < octetStringsInByte.Length; i++)
                         {
                             dataValue += (octetStringsInByte[i].ToString("X2") + " ");
                         }

@@ -39,7 +39,7 @@ namespace PRIVITEC.SNMP.Library
                 {
                     macAddress += value.ToString("X2") + ":";
                 }
-                macAddresses.Add(macAddress.Substring(0, macAddress.Length - 1));
+                macAddresses.Add(macAddress.TrimEnd(':'));
             }
             return macAddresses;
         }

@@ -84,7 +84,7 @@ namespace PRIVITEC.SNMP.Library
             {
                 try
                 {
-                    result = GetWalkOid(targetIP, snMIB, globalTimeout);
+                    result = GetWalkOid(targetIP, snMIB, timeout);
                 }catch(Lextm.SharpSnmpLib.Messaging.TimeoutException e)
                 {
                     result = "";
