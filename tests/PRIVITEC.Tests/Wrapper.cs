@@ -13,7 +13,7 @@ namespace PRIVITEC.Tests
     static class Wrapper
     {
         public static readonly string Folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "../../../../../002_PRIVITECSNMPWrapper/src/GitHub/PRIVITEC.SNMP/PRIVITEC.SNMP.Wrapper/bin",
+            "../../../../../src/PRIVITEC.SNMP.Wrapper/bin",
             new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48"));
 
         /// <summary>The stand-ins' state folder: the parent of XDG_CONFIG_HOME that stubs/run.sh sets.</summary>
