@@ -257,10 +257,10 @@ namespace PRIVITEC.SNMP.Library
             using (WebClient webClient = new WebClient())
             {
                 // UploadFile 은 result 를 byte 배열로 준다
-                byte[] resultInHex = webClient.UploadFile(url, fileName);
+                byte[] resultInBytes = webClient.UploadFile(url, fileName);
 
                 // 반환하기 전, string 값으로 변경해주어야 한다
-                return Encoding.Default.GetString(resultInHex);
+                return Encoding.Default.GetString(resultInBytes);
             }
         }
 

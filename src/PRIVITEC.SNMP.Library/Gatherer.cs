@@ -76,7 +76,7 @@ namespace PRIVITEC.SNMP.Library
         /// <param name="targetIP">Gathering 할 대상의 IP Address입니다.</param>
         /// <param name="callbackURL">대상의 Call Back URL입니다.</param>
         /// <returns>실행 결과 exit code.</returns>
-        private static int GatherTarget(string targetIP, string callbackURL, string macAddress, string IPAddress, string resultType = "string", int index = 0)
+        private static int GatherTarget(string targetIP, string callbackURL, string agentMacAddress, string agentIPAddress, string resultType = "string", int index = 0)
         {
             try
             {
@@ -105,9 +105,9 @@ namespace PRIVITEC.SNMP.Library
                     post["monitor"] = SnmpConnector.GetWalkOid(targetIP, "1.3.6.1.2.1.43.16");
                     post["lamp"] = SnmpConnector.GetWalkOid(targetIP, "1.3.6.1.2.1.43.17.6.1");
                     post["etc"] = "";
-                    post["macag"] = macAddress;
+                    post["macag"] = agentMacAddress;
                     post["ver"] = "30" + VersionControl.GetCurrentVersion().PadLeft(7, '0');
-                    post["inip"] = IPAddress;
+                    post["inip"] = agentIPAddress;
                     post["code"] = "0";
                     post["targetip"] = targetIP;
 
@@ -204,9 +204,9 @@ namespace PRIVITEC.SNMP.Library
                     post["monitor"] = "";
                     post["lamp"] = "";
                     post["etc"] = "";
-                    post["macag"] = macAddress;
+                    post["macag"] = agentMacAddress;
                     post["ver"] = "30" + VersionControl.GetCurrentVersion().PadLeft(7, '0');
-                    post["inip"] = IPAddress;
+                    post["inip"] = agentIPAddress;
                     post["code"] = "0";
                     post["targetip"] = targetIP;
                     post["somo"] = "";
@@ -235,7 +235,7 @@ namespace PRIVITEC.SNMP.Library
                     Console.WriteLine("[" + targetIP + "] " + e.ToString());
                 }
 
-                string exceptionStreamReader = e.Response != null ? new StreamReader(e.Response.GetResponseStream()).ReadToEnd() : "";
+                string errorResponseBody = e.Response != null ? new StreamReader(e.Response.GetResponseStream()).ReadToEnd() : "";
 
                 if (resultType == "json")
                 {
@@ -249,7 +249,7 @@ namespace PRIVITEC.SNMP.Library
 
                 if (resultType == "string")
                 {
-                    Console.WriteLine(exceptionStreamReader);
+                    Console.WriteLine(errorResponseBody);
                 }
                 
                 return 1;

@@ -63,12 +63,12 @@ namespace PRIVITEC.SNMP.Library
         {
             try
             {
-                var sbox = new System.Configuration.Install.AssemblyInstaller(serviceFileName, argumentArray)
+                var assemblyInstaller = new System.Configuration.Install.AssemblyInstaller(serviceFileName, argumentArray)
                 {
                     UseNewContext = true
                 };
-                sbox.Install(null);
-                sbox.Commit(null);
+                assemblyInstaller.Install(null);
+                assemblyInstaller.Commit(null);
                 return true;
             }catch{
                 return false;
@@ -85,11 +85,11 @@ namespace PRIVITEC.SNMP.Library
         {
             try
             {
-                var sbox = new System.Configuration.Install.AssemblyInstaller(serviceFileName, argumentArray)
+                var assemblyInstaller = new System.Configuration.Install.AssemblyInstaller(serviceFileName, argumentArray)
                 {
                     UseNewContext = true
                 };
-                sbox.Uninstall(null);
+                assemblyInstaller.Uninstall(null);
                 return true;
             }catch {
                 return false;
