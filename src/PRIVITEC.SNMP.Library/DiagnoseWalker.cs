@@ -21,7 +21,7 @@ namespace PRIVITEC.SNMP.Library
             {
                 if (ConnectionCheck(ipAddress) != "")
                 {
-                    string fileName = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + DateTime.Now.ToString("yyyyMMddHHmmss") + "-" + ipAddress.Replace('.', '-') + ".txt";
+                    string fileName = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + DateTime.Now.ToString("yyyyMMddHHmmss") + "-" + ipAddress.Replace('.', '-') + ".txt";
 
                     try
                     {
@@ -56,7 +56,7 @@ namespace PRIVITEC.SNMP.Library
                     walkResult.Add("err", "ERROR_UNABLE_TO_CONNECT_DIAGNOSE_TARGET");
                     Console.WriteLine(walkResult);                    
                     return;
-                };
+                }
             }
             else
             {

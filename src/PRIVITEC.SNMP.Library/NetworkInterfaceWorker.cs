@@ -87,7 +87,7 @@ namespace PRIVITEC.SNMP.Library
                         for (int j = 0; j < upNetworkInterfaces[i].GetIPProperties().UnicastAddresses.Count; j++)
                         {
                             if (upNetworkInterfaces[i].GetIPProperties().UnicastAddresses[j].Address.AddressFamily
-                                == System.Net.Sockets.AddressFamily.InterNetwork)
+                                == AddressFamily.InterNetwork)
                             {
                                 ipAddresses.Add(ipAddresses.Count + "", upNetworkInterfaces[i].GetIPProperties().UnicastAddresses[j].Address.ToString());
                             }

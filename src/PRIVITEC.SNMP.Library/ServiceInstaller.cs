@@ -63,7 +63,7 @@ namespace PRIVITEC.SNMP.Library
         {
             try
             {
-                var assemblyInstaller = new System.Configuration.Install.AssemblyInstaller(serviceFileName, argumentArray)
+                var assemblyInstaller = new AssemblyInstaller(serviceFileName, argumentArray)
                 {
                     UseNewContext = true
                 };
@@ -85,7 +85,7 @@ namespace PRIVITEC.SNMP.Library
         {
             try
             {
-                var assemblyInstaller = new System.Configuration.Install.AssemblyInstaller(serviceFileName, argumentArray)
+                var assemblyInstaller = new AssemblyInstaller(serviceFileName, argumentArray)
                 {
                     UseNewContext = true
                 };

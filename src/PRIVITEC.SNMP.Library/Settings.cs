@@ -35,7 +35,7 @@ namespace PRIVITEC.SNMP.Library
 
         public string Get(string key)
         {
-            return config.Element(key).Value.ToString();
+            return config.Element(key).Value;
         }
 
         public bool Set(string key, string value)

@@ -32,7 +32,7 @@ namespace PRIVITEC.SNMP.Library
                 result = ResultFormat(Messenger.Get(VersionCode.V1, new IPEndPoint(IPAddress.Parse(targetIP), 161),
                 new OctetString("public"),
                 new List<Variable> { new Variable(new ObjectIdentifier(targetMIB)) }, timeout)[0]);
-            }catch(Lextm.SharpSnmpLib.Messaging.TimeoutException e)
+            }catch(Lextm.SharpSnmpLib.Messaging.TimeoutException)
             {
                 result = "";
             }
@@ -46,9 +46,8 @@ namespace PRIVITEC.SNMP.Library
             try
             {
                 ISnmpMessage response = new GetNextRequestMessage(0, VersionCode.V1, new OctetString("public"), new List<Variable> { new Variable(new ObjectIdentifier(targetMIB)) }).GetResponse(timeout, new IPEndPoint(IPAddress.Parse(targetIP), 161));
-                var j = response.Pdu();
                 result = ResultFormat(response.Pdu().Variables[0]);
-            }catch(Lextm.SharpSnmpLib.Messaging.TimeoutException e)
+            }catch(Lextm.SharpSnmpLib.Messaging.TimeoutException)
             {
                 result = "";
             }
@@ -69,7 +68,7 @@ namespace PRIVITEC.SNMP.Library
                 {
                     result += ResultFormat(item);
                 }
-            }catch(Lextm.SharpSnmpLib.Messaging.TimeoutException e)
+            }catch(Lextm.SharpSnmpLib.Messaging.TimeoutException)
             {
                 result = "";
             }
@@ -85,7 +84,7 @@ namespace PRIVITEC.SNMP.Library
                 try
                 {
                     result = GetWalkOid(targetIP, snMIB, timeout);
-                }catch(Lextm.SharpSnmpLib.Messaging.TimeoutException e)
+                }catch(Lextm.SharpSnmpLib.Messaging.TimeoutException)
                 {
                     result = "";
                 }
@@ -121,7 +120,6 @@ namespace PRIVITEC.SNMP.Library
                 {
                     string baseMacMIB = "1.3.6.1.2.1.2.2.1.6";
                     ISnmpMessage response = new GetNextRequestMessage(0, VersionCode.V1, new OctetString("public"), new List<Variable> { new Variable(new ObjectIdentifier(baseMacMIB)) }).GetResponse(timeout, new IPEndPoint(IPAddress.Parse(targetIP), 161));
-                    var j = response.Pdu();
                     result = ResultFormatHex(response.Pdu().Variables[0]);
                     return result.Substring(6, 17);
                 }
@@ -129,7 +127,7 @@ namespace PRIVITEC.SNMP.Library
                 {
                     result = "";
                 }
-            }catch(Lextm.SharpSnmpLib.Messaging.TimeoutException e)
+            }catch(Lextm.SharpSnmpLib.Messaging.TimeoutException)
             {
                 result = "";
             }

@@ -30,7 +30,7 @@ namespace PRIVITEC.SNMP.Wrapper
             switch (args[0])
             {
                 case "ipscan":
-                    Library.IPScanner.IPScan();
+                    IPScanner.IPScan();
                     return;
                 case "install_service":
                     ServiceController.InstallService();

@@ -55,7 +55,7 @@ namespace PRIVITEC.SNMP.Wrapper
                 JObject retVal = new JObject();
 
                 retVal.Add("result", false);
-                retVal.Add("err", "ERROR_SERVICE_NOT_INSTALLED");;
+                retVal.Add("err", "ERROR_SERVICE_NOT_INSTALLED");
 
                 Console.WriteLine(retVal.ToString());
 
